@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using JoeScan.Pinchot;
+
+namespace SensorTester.Models.AutoAlignment
+{
+    public class AlignmentFixture
+    {
+        public List<IAlignmentFeature> Features { get; }
+        public string Name { get; set; }
+
+        /// <summary>
+        /// The union of all feature bounds. Points outside it are ignored when computing the error.
+        /// </summary>
+        private Rect validArea;
+
+        private const int Begin = 3;
+        private const int End = 3;
+        public AlignmentFixture()
+        {
+            Features = new List<IAlignmentFeature>();
+            Name = "CircleFixture";
+            validArea = Rect.Empty;
+        }
+
+        public void Add(IAlignmentFeature feature)
+        {
+            if (feature == null)
+                throw new ArgumentNullException(nameof(feature));
+            Features.Add(feature);
+            if (validArea == Rect.Empty)
+            {
+                validArea = feature.GetBounds();
+            }
+            else
+            {
+                // Rect is a struct. Union changes this field in place, which works only because
+                // validArea is a field.
+                validArea.Union(feature.GetBounds());
+            }
+        }
+
+        public Point2D Center()
+        {
+            // With no features, the centre is the origin.
+            if (validArea == Rect.Empty)
+                return new Point2D();
+            // The centre of the bounds. For an area from x = 0 to 10 and y = 0 to 4, this gives
+            // (5, 2).
+            return new Point2D(validArea.Right - validArea.Width / 2,
+                validArea.Top + validArea.Height / 2, 0);
+        }
+
+        public double GetError(Point2D[] pts)
+        {
+            if (pts == null)
+                throw new ArgumentNullException(nameof(pts));
+            // If either feature kind matches no point, its term is NaN, so the sum is NaN.
+            return GetLineError(pts) + GetCircleError(pts);
+        }
+
+        private double GetLineError(Point2D[] pts)
+        {
+            double square = 0;
+            var N = 0;
+            var lineFeatures = Features.Where(q => q is LineFeature).ToArray();
+            if (lineFeatures.Length == 0)
+                return 0;
+            for (var i = 0; i < pts.Length; i++)
+            {
+                if (!IsWithinRange(pts[i].X, pts[i].Y))
+                    continue;
+                for (var j = 0; j < lineFeatures.Length; j++)
+                {
+                    var res = lineFeatures[j].AlignmentError(pts[i]);
+                    // A point counts toward only the first line within 0.5; points farther from
+                    // every line are dropped. This gives an RMS: residuals 0.3 and 0.4 yield
+                    // sqrt(0.25 / 2) ≈ 0.354.
+                    if (res < 0.5)
+                    {
+                        square += res * res;
+                        N++;
+                        break;
+                    }
+                }
+            }
+
+            return N == 0 ? double.NaN : Math.Sqrt(square / N);
+        }
+
+        private double GetCircleError(Point2D[] pts)
+        {
+            double square = 0;
+            var N = 0;
+            var c = 0;
+            if (pts == null)
+                throw new ArgumentNullException(nameof(pts));
+            if (pts.Length < 6)
+                return double.NaN;
+            var pt2 = new Point2D(pts[2].X, pts[2].Y, 0);
+            var pt3 = new Point2D(pts[3].X, pts[3].Y, 0);
+            var circleFeatures = Features.Where(q => q is CircleFeature).ToArray();
+            if (circleFeatures.Length == 0)
+                return 0;
+            // The first Begin and last End points are skipped, which is why fewer than 6 points
+            // yields NaN.
+            for (var i = Begin; i < pts.Length - End; i++)
+            {
+                pt2 = pt3;
+                pt3 = new Point2D(pts[i + 1].X, pts[i + 1].Y, 0);
+                if (!IsWithinRange(pts[i].X, pts[i].Y))
+                    continue;
+
+                for (var j = 0; j < circleFeatures.Length; j++)
+                {
+                    // c carries over between points, so each point starts at the circle feature
+                    // that last matched and tries every feature once, round-robin.
+                    var res = circleFeatures[c].AlignmentError(pts[i]);
+                    if (res < 0.5)
+                    {
+                        square += res * res;
+                        N++;
+                        break;
+                    }
+
+                    c = (c + 1) % circleFeatures.Length;
+                }
+            }
+
+            return N == 0 ? double.NaN : Math.Sqrt(square / N);
+        }
+
+        private bool IsWithinRange(double x, double y)
+        {
+            return validArea.Contains(x, y);
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+using Caliburn.Micro;
+using SensorTester.Models;
+
+namespace SensorTester.ViewModels
+{
+    public class ScanModeViewModel : Screen
+    {
+        #region Read-Only Properties
+        public IEventAggregator EventAggregator { get; }
+        public ScanDataSettingsViewModel ScanDataSettings { get; } 
+        #endregion
+
+        /// <summary>
+        /// Data mode is shown as "Point / Brightness", and LivePointDataViewModel draws profiles
+        /// only in this mode.
+        /// </summary>
+        public static ObservableCollection<KeyValuePair<SensorTester.Models.ScanMode, string>> ModeList { get; } = new ObservableCollection<KeyValuePair<SensorTester.Models.ScanMode, string>>
+        {
+            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.Image, "Image"),
+            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.Data, "Point / Brightness"), 
+            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.SubPixel, "Subpixel Locations"),
+            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.LaserReturnIntensity, "Laser Return Intensity"),
+            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.AutoAlignment, "Alignment")
+        };
+
+        public SensorTester.Models.ScanMode CurrentMode
+        {
+            get => currentMode;
+            set
+            {
+                currentMode = value;
+                NotifyOfPropertyChange("CurrentMode");
+                // Every assignment, including the same value again, is published to all
+                // subscribers on the UI thread.
+                EventAggregator.PublishOnUIThread(currentMode);
+            }
+        }
+        private SensorTester.Models.ScanMode currentMode;
+
+
+        public ScanModeViewModel(IEventAggregator eventAggregator, ScanDataSettingsViewModel scanDataSettingsViewModel)
+        {
+            EventAggregator = eventAggregator;
+            ScanDataSettings = scanDataSettingsViewModel;
+
+            // default value
+            CurrentMode = ScanMode.Data;
+        }
+    }
+}
