@@ -96,7 +96,7 @@ namespace FirmwareUpdate.ViewModels
                     Thread.Sleep(TimeSpan.FromSeconds(1));
                     var c = new RestClient("http://" + device.IpAddress);
                     var request = new RestRequest("/upload");
-                    request.RequestFormat = DataFormat.Json;
+                    request.RequestFormat = RestSharp.DataFormat.Json;
                     request.Method = Method.POST;
                     request.AddHeader("Content-Type", "multipart/form-data");
                     request.AddFile("datafile", UpdateFilePath);
