@@ -65,7 +65,7 @@ namespace SensorTester.ViewModels
             {
                 throw new ArgumentNullException(nameof(profile));
             }
-            if (CurrentMode != ScanMode.LiveImage) return;
+            if (CurrentMode != ScanMode.Image) return;
             if (profile.Image is null)
             {
                 return;

@@ -157,7 +157,7 @@ namespace SensorTester.ViewModels
 		/// <summary>
 		/// Scanning cannot be started in AutoAlignment mode, even when connected.
 		/// </summary>
-		public bool CanStartScanning => Connected && CurrentMode != ScanMode.AutoAlignment;
+		public bool CanStartScanning => Connected && CurrentMode != Models.ScanMode.AutoAlignment;
 		public string ConnectButtonString => Connected ? "Disconnect" : "Connect";
 		public string StartButtonString => CanConnect ? "Start Scanning" : "Stop Scanning";
 		public bool Connected => State == ConnectionState.Connected || State == ConnectionState.Scanning;
@@ -166,9 +166,9 @@ namespace SensorTester.ViewModels
 		/// The head list can only be replaced while disconnected.
 		/// </summary>
 		public bool CanLoadActiveHeads => !Connected;
-		public bool CanLoadAlignmentFixture => CurrentMode == ScanMode.AutoAlignment;
-		public bool CanEnableContinualAlignment => CurrentMode == ScanMode.AutoAlignment;
-		public bool CanShowLsf => CurrentMode == ScanMode.Data;
+		public bool CanLoadAlignmentFixture => CurrentMode == Models.ScanMode.AutoAlignment;
+		public bool CanEnableContinualAlignment => CurrentMode == Models.ScanMode.AutoAlignment;
+		public bool CanShowLsf => CurrentMode == Models.ScanMode.Data;
 		public static string TitleString => "JoeScan JS-50 SensorTester - v" + AssemblyVersionHelper.Version;
 		private Visibility scanWindowEditorVisibility = Visibility.Collapsed;
 		private Visibility alignmentEditorVisibility = Visibility.Collapsed;
@@ -196,7 +196,7 @@ namespace SensorTester.ViewModels
 			// The setter rewrites every NLog rule, so an NLog configuration must already be loaded
 			// at this point.
 			CurrentLogLevel = LogLevel.Info;
-			ScanMode.CurrentMode = ScanMode.Data;
+			ScanMode.CurrentMode = Models.ScanMode.Data;
 
 			// The update check runs only when the manifest file is reachable. Any failure is
 			// swallowed so the window still opens.
@@ -432,7 +432,7 @@ namespace SensorTester.ViewModels
 			{
 				switch (CurrentMode)
 				{
-					case ScanMode.Image:
+					case Models.ScanMode.Image:
 						if (!ScanSystemEditor.HeadIsSelected)
 						{
 							throw new Exception("Scan head is not selected.");
@@ -444,7 +444,7 @@ namespace SensorTester.ViewModels
 						ScanSystemEditor.ScanSystem.StartScanningImage(2.0);
 
 						break;
-					case ScanMode.LaserReturnIntensity:
+					case Models.ScanMode.LaserReturnIntensity:
 						if (!ScanSystemEditor.HeadIsSelected)
 						{
 							throw new Exception("Scan head is not selected.");
@@ -452,8 +452,8 @@ namespace SensorTester.ViewModels
 						// LaserReturnIntensity requires a selected head, then shares the Data
 						// start path. In plain Data mode the intensity view gets whatever head is
 						// selected, possibly none.
-						goto case ScanMode.Data;
-					case ScanMode.Data:
+						goto case Models.ScanMode.Data;
+					case Models.ScanMode.Data:
 						LaserReturnIntensity.ActiveScanHead = ScanSystemEditor.SelectedActiveHead;
 						// The column range is set before StartScanning, and the settings values
 						// are narrowed to short.
@@ -463,7 +463,7 @@ namespace SensorTester.ViewModels
 						ScanSystemEditor.ScanSystem.StartScanning(ScanMode.ScanDataSettings.ScanRate, ScanMode.ScanDataSettings.ActiveResolution);
 
 						break;
-					case ScanMode.SubPixel:
+					case Models.ScanMode.SubPixel:
 						SubPixels.Configure(ScanSystemEditor.ScanSystem.ScanHeads.Where(s => s.Enabled));
 						distributor = new Distributor(ScanSystemEditor.ScanSystem, eventAggregator, token);
 						ScanSystemEditor.ScanSystem.StartScanningSubpixel(ScanMode.ScanDataSettings.ScanRate, SubpixelDataFormat.Subpixel);

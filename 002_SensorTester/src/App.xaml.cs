@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SensorTester
+{
+    public partial class App : Application
+    {
+    }
+}

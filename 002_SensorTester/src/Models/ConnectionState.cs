@@ -1,0 +1,9 @@
+namespace SensorTester.Models
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connected,
+        Scanning
+    }
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace SensorTester.Views
+{
+    public partial class LaserReturnIntensityView : UserControl
+    {
+        public LaserReturnIntensityView()
+        {
+            // Caliburn.Micro binds the named controls to the view model's members by name.
+            InitializeComponent();
+        }
+    }
+}
