@@ -81,6 +81,32 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ScanListsTheDevicesOfTheDevicesFileSkippingMalformedLines()
+        {
+            var (_, _, shell) = CreateShell();
+            var devicesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.txt");
+            File.WriteAllLines(devicesFile, new[]
+            {
+                "ScanHead 1001 192.168.1.10 12346 11.2.0",
+                "ScanSync 2002 192.168.1.20",
+                "",
+                "ScanSync 2003 192.168.1.30 80 2.1.0"
+            });
+            try
+            {
+                await shell.Scan();
+            }
+            finally
+            {
+                File.Delete(devicesFile);
+            }
+
+            Assert.Equal(new uint[] { 1001, 2003 }, shell.Responses.Select(d => d.SerialNumber));
+            Assert.Equal(ResponseDeviceType.ScanSync, shell.Responses[1].DeviceType);
+            Assert.False(shell.IsBusy);
+        }
+
+        [Fact]
         public void SelectingDevicesHandsThemToTheUpdaterAndANullSelectionKeepsThem()
         {
             var (_, updater, shell) = CreateShell();

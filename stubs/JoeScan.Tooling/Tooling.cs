@@ -20,7 +20,7 @@ namespace JoeScan.Tooling
     /// </summary>
     public static class DeviceDiscovery
     {
-        public static string DevicesFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.txt");
+        private static string DevicesFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.txt");
 
         public static List<JSDeviceInfo> Discover()
         {

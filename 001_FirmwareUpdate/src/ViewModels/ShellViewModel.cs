@@ -8,6 +8,7 @@ using AutoUpdaterDotNET;
 using FirmwareUpdate.Models;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 
 namespace FirmwareUpdate.ViewModels
 {
@@ -134,6 +135,22 @@ namespace FirmwareUpdate.ViewModels
                         {
                                 
                         }
+                }
+
+                /// <summary>
+                /// Shows the busy view with an indeterminate bar while the devices are found, then
+                /// lists them in Responses.
+                /// </summary>
+                public async Task Scan()
+                {
+                        BusyMessage = "Scanning for devices...";
+                        IndeterminateLength = true;
+                        IsBusy = true;
+                        var devices = await Task.Run(() => DeviceDiscovery.Discover());
+                        Responses.Clear();
+                        Responses.AddRange(devices);
+                        IsBusy = false;
+                        IndeterminateLength = false;
                 }
 
                 /// <summary>

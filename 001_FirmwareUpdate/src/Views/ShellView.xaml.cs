@@ -1,4 +1,8 @@
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using FirmwareUpdate.ViewModels;
+using JoeScan.Tooling.Models;
 
 namespace FirmwareUpdate.Views
 {
@@ -8,6 +12,12 @@ namespace FirmwareUpdate.Views
         {
             // Caliburn.Micro binds the XAML's Details control by name; keep names matched.
             InitializeComponent();
+        }
+
+        private void SelectDevices(object sender, SelectionChangedEventArgs e)
+        {
+            var selected = ((ListView)sender).SelectedItems.Cast<JSDeviceInfo>().ToList();
+            ((ShellViewModel)DataContext).SelectedResponse = selected.Count == 0 ? null : selected;
         }
     }
 }
