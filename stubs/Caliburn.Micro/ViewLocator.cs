@@ -46,17 +46,25 @@ namespace Caliburn.Micro
                 view.Loaded += loaded;
             }
 
-            if (!(NameScope.GetNameScope(view) is IEnumerable<KeyValuePair<string, object>> names))
+            // Collected before binding, so views shown by ContentControls keep their own names.
+            foreach (var element in NamedElements(view).ToList())
             {
-                return;
+                BindElement(model, model.GetType(), element.Name, element);
             }
+        }
 
-            var modelType = model.GetType();
-            foreach (var pair in names)
+        private static IEnumerable<FrameworkElement> NamedElements(DependencyObject parent)
+        {
+            foreach (var child in LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>())
             {
-                if (pair.Value is FrameworkElement element)
+                if (child is FrameworkElement element && element.Name.Length > 0)
                 {
-                    BindElement(model, modelType, pair.Key, element);
+                    yield return element;
+                }
+
+                foreach (var named in NamedElements(child))
+                {
+                    yield return named;
                 }
             }
         }

@@ -37,7 +37,7 @@ namespace FirmwareUpdate.Utils
 
                 protected override object GetInstance(Type service, string key)
                 {
-                        return string.IsNullOrEmpty(key) ? container.Resolve(service) : container.ResolveNamed(key, service);
+                        return container.Resolve(service);
                 }
         }
 }
