@@ -8,6 +8,7 @@ using JoeScan.Pinchot;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
+using OxyPlot.Legends;
 using OxyPlot.Series;
 
 using JSHelpers;
@@ -169,6 +170,7 @@ namespace SensorTester.ViewModels
                                             PlotType = PlotType.Cartesian,
                                             Background = OxyColor.FromArgb(120,230,230,230)
                                         };
+            LiveDataPlotModel.Legends.Add(new Legend());
 
             // Both axes are fixed at ±30 inches, and the hidden fit lines at Y = −1000 rely on
             // this range.

@@ -7,6 +7,7 @@ using JoeScan.Pinchot;
 using JSHelpers;
 using OxyPlot;
 using OxyPlot.Axes;
+using OxyPlot.Legends;
 using OxyPlot.Series;
 using SensorTester.Models;
 using Axis = OxyPlot.Axes.Axis;
@@ -61,6 +62,7 @@ namespace SensorTester.ViewModels
         {
             LiveDataPlotModel = new PlotModel {PlotType = PlotType.XY};
             LiveDataPlotModel.Background = OxyColor.FromRgb(255, 255, 255);
+            LiveDataPlotModel.Legends.Add(new Legend());
             LiveDataPlotModel.Axes.Add(new LinearAxis
             {
                 Position = AxisPosition.Bottom,
