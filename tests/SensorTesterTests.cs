@@ -128,34 +128,29 @@ namespace Tests
         }
 
         [Fact]
-        public void AlignPositionFindsTheShiftAndRollOfAProfile()
+        public void AlignPositionFindsTheHeadAgainstTheSampleFixture()
         {
-            var fixture = new AlignmentFixture();
-            fixture.Add(new LineFeature("LineFeature -10 0 10 0"));
-            fixture.Add(new CircleFeature("CircleFeature 0 3 2"));
-            var known = new AlignmentParameters(2, 0.3, -0.2, ScanHeadOrientation.Normal);
-            var profile = TakeProfile();
+            var profile = TakeProfile(out var alignment);
+            // As AutoAlignmentViewModel.SetCurrentProfiles does: back to camera coordinates.
             for (var i = 0; i < profile.RawPoints.Length; i++)
             {
-                // The first 1000 points lie on the line, the rest on the upper half of the circle.
-                var t = i < 1000 ? i / 999.0 : (i - 1000) / 455.0;
-                var mill = i < 1000 ? new Point2D(-10 + 20 * t, 0, 100) : new Point2D(2 * Math.Cos(Math.PI * t), 3 + 2 * Math.Sin(Math.PI * t), 100);
-                profile.RawPoints[i] = known.MillToCamera(mill);
+                profile.RawPoints[i] = alignment.MillToCamera(profile.RawPoints[i]);
             }
 
-            var values = new AutoAlignmentValues();
+            var fixture = AlignmentFixtureReader.ReadFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fixtures", "AlignmentFixture.txt"));
+            var values = new AutoAlignmentValues(0.5, -0.3, 1) { Orientation = ScanHeadOrientation.CableIsUpstream };
             var error = values.AlignPosition(new Dictionary<Camera, Profile> { { Camera.CameraA, profile } }, fixture);
 
             Assert.True(error < 0.01, $"error {error}");
-            Assert.Equal(0.3, values.X, 2);
-            Assert.Equal(-0.2, values.Y, 2);
-            Assert.Equal(2, values.Roll, 1);
+            Assert.Equal(0, values.X, 2);
+            Assert.Equal(0, values.Y, 2);
+            Assert.Equal(0, values.Roll, 1);
         }
 
         [Fact]
         public void OrientationDecidesWhetherProfileXIsMirrored()
         {
-            var profile = TakeProfile();
+            var profile = TakeProfile(out _);
             var profiles = new Dictionary<Camera, Profile> { { Camera.CameraA, profile } };
             var first = profile.GetValidXYPoints().First();
             var values = new AutoAlignmentValues(1, 2, 0) { Orientation = ScanHeadOrientation.CableIsUpstream };
@@ -166,10 +161,11 @@ namespace Tests
             Assert.Equal(first.Y + 2, values.ApplyAlignmentP(profiles)[Camera.CameraA].First().Y, 9);
         }
 
-        private Profile TakeProfile()
+        private Profile TakeProfile(out AlignmentParameters alignment)
         {
             var scanSystem = CreateScanSystem("1001");
             var head = scanSystem.SelectedActiveHead;
+            alignment = head.Alignment[Camera.CameraA];
             scanSystem.Connect(TimeSpan.FromSeconds(3));
             head.StartScanning(200, AllDataFormat.XYFull);
             var profile = head.TakeNextProfile();

@@ -1,6 +1,7 @@
 // Stand-in for the scanner API (namespace JoeScan.Pinchot): the in-process simulation behind
 // ScanSystem and ScanHead. While a scan runs, a background thread builds one profile per valid
-// camera of each head every scan period and queues it. Each head looks at a flat target.
+// camera of each head every scan period and queues it. Each head looks at the sample alignment
+// fixture.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -137,15 +138,19 @@ namespace JoeScan.Pinchot
     }
 
     /// <summary>
-    /// The simulated head: a flat target at 10 inches across a 30 inch field of view. Camera
-    /// column c sees camera X = −15 + 30·c/1455; the point goes to mill coordinates through the
-    /// camera's alignment and is kept only inside the head's window.
+    /// The simulated head: across a 30 inch field of view it sees the upper outline of the sample
+    /// fixture (Fixtures/AlignmentFixture.txt), a bar at 10 inches with round bars of radius 2
+    /// centred at (±8, 12) on it. Camera column c sees camera X = −15 + 30·c/1455; the point goes
+    /// to mill coordinates through the camera's alignment and is kept only inside the head's window.
     /// </summary>
     internal static class Simulator
     {
         public const int Columns = 1456;
         public const int Rows = 1088;
-        private const double TargetDistance = 10.0;
+        private const double BarTop = 10.0;
+        private const double RoundBarX = 8.0;
+        private const double RoundBarY = 12.0;
+        private const double RoundBarRadius = 2.0;
         private const double HalfFieldWidth = 15.0;
         private const int LaserRow = 500;
         private const byte Background = 8;
@@ -173,7 +178,7 @@ namespace JoeScan.Pinchot
                     continue;
                 }
 
-                var seen = new Point2D(ColumnToX(c), TargetDistance, settings.HasBrightness ? BrightnessAt(c) : 1);
+                var seen = new Point2D(ColumnToX(c), TargetY(ColumnToX(c)), settings.HasBrightness ? BrightnessAt(c) : 1);
                 var mill = alignment.CameraToMill(seen);
                 if (window.Contains(mill))
                 {
@@ -216,6 +221,13 @@ namespace JoeScan.Pinchot
         }
 
         private static double ColumnToX(int column) => -HalfFieldWidth + 2 * HalfFieldWidth * column / (Columns - 1);
+
+        /// <summary>The fixture's top at camera X: the bar, or a round bar where it stands above it.</summary>
+        private static double TargetY(double x)
+        {
+            double dx = Math.Abs(x) - RoundBarX;
+            return Math.Abs(dx) < RoundBarRadius ? RoundBarY + Math.Sqrt(RoundBarRadius * RoundBarRadius - dx * dx) : BarTop;
+        }
 
         /// <summary>1 at the edges of the view, 255 in the middle.</summary>
         private static int BrightnessAt(int column) =>
