@@ -178,7 +178,8 @@ namespace JoeScan.Pinchot
                     continue;
                 }
 
-                var seen = new Point2D(ColumnToX(c), TargetY(ColumnToX(c)), settings.HasBrightness ? BrightnessAt(c) : 1);
+                double x = ColumnToX(c);
+                var seen = new Point2D(x, TargetY(x), settings.HasBrightness ? BrightnessAt(c) : 1);
                 var mill = alignment.CameraToMill(seen);
                 if (window.Contains(mill))
                 {
