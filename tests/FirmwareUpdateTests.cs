@@ -73,9 +73,24 @@ namespace Tests
                 Assert.Equal("/upload", path);
                 Assert.Contains("name=\"datafile\"", body);
                 Assert.Contains("scansync firmware image", body);
+                Assert.Equal("Successfully updated device: 7", progress.Messages[progress.Messages.Count - 2].Message);
+                Assert.False(shell.IsBusy);
+
+                // A ScanSync that answers with an HTTP error is reported as failed.
+                progress.Ended.Reset();
+                var failing = Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    context.Request.InputStream.CopyTo(Stream.Null);
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                });
+                updater.PerformUpdate();
+                Assert.True(progress.Ended.Wait(TimeSpan.FromSeconds(30)));
+                await failing;
             }
 
-            Assert.Equal("Successfully updated device: 7", progress.Messages[progress.Messages.Count - 2].Message);
+            Assert.Equal("Failed to update 7. Reason: Internal Server Error", progress.Messages[progress.Messages.Count - 2].Message);
             Assert.False(shell.IsBusy);
             File.Delete(file);
         }

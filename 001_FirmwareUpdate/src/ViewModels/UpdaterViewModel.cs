@@ -100,7 +100,10 @@ namespace FirmwareUpdate.ViewModels
                     request.Method = Method.POST;
                     request.AddHeader("Content-Type", "multipart/form-data");
                     request.AddFile("datafile", UpdateFilePath);
-                    c.Execute(request);
+                    var response = c.Execute(request);
+                    // An unreachable unit or an HTTP error does not throw, so it is raised here to
+                    // be reported as a failure below.
+                    if (!response.IsSuccessful) throw new Exception(response.ErrorMessage ?? response.StatusDescription);
                     SendProgressUpdate("Successfully updated device: " + device.SerialNumber, 100, 100);
                     Thread.Sleep(TimeSpan.FromSeconds(1));
                     continue;
@@ -209,9 +212,14 @@ namespace FirmwareUpdate.ViewModels
                 }
                 catch (SocketException ex)
                 {
-                    // Only SocketException is handled per device. The failure is shown for 10
-                    // seconds, then the next head is tried.
+                    // A failure is shown for 10 seconds, then the next head is tried.
                     SendProgressUpdate($"Failed to update {device.SerialNumber}. Error: {ex.SocketErrorCode} Reason: {ex.Message}", 0, 100);
+                    Thread.Sleep(TimeSpan.FromSeconds(10));
+                }
+                catch (Exception ex)
+                {
+                    // An unreadable file or an unparsable address fails this head the same way.
+                    SendProgressUpdate($"Failed to update {device.SerialNumber}. Reason: {ex.Message}", 0, 100);
                     Thread.Sleep(TimeSpan.FromSeconds(10));
                 }
             }
