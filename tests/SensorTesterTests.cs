@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Threading;
 using Caliburn.Micro;
 using JoeScan.Pinchot;
 using SensorTester.Models;
@@ -104,6 +105,30 @@ namespace Tests
             Assert.All(recorder.Profiles, p => Assert.True(p.ValidPointCount > 0));
             scanSystem.Disconnect();
             Assert.False(scanSystem.ScanSystem.IsConnected);
+        }
+
+        [Fact]
+        public void SubpixelPlotDrawsAHeadWithAProfileAfterOneWithout()
+        {
+            var scanSystem = CreateScanSystem("1001", "1002");
+            scanSystem.Connect(TimeSpan.FromSeconds(3));
+            scanSystem.ScanSystem.StartScanningSubpixel(200, SubpixelDataFormat.Subpixel);
+            Profile profile;
+            do scanSystem.ScanSystem.TryTakeNextProfile(out profile, CancellationToken.None);
+            while (profile.ScanHeadID != 1);
+            scanSystem.Disconnect();
+            var subpixel = new SubPixelDataViewModel(null);
+            subpixel.Configure(scanSystem.ActiveHeads);
+            subpixel.Handle(SensorTester.Models.ScanMode.SubPixel);
+
+            subpixel.Handle(profile);
+            // Lets the view model's 100 ms redraw timer tick on this thread.
+            var frame = new DispatcherFrame();
+            new DispatcherTimer(TimeSpan.FromMilliseconds(300), DispatcherPriority.Normal, (s, e) => frame.Continue = false, Dispatcher.CurrentDispatcher).Start();
+            Dispatcher.PushFrame(frame);
+
+            var drawn = subpixel.LiveDataPlotModel.Series.OfType<OxyPlot.Series.ScatterSeries>().Where(series => series.Points.Count > 0);
+            Assert.Equal($"Head 1 - Camera {(char)('A' + (int)profile.Camera)}", Assert.Single(drawn).Title);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using SensorTester.Models;
 using SensorTester.Models.AutoAlignment;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -333,7 +334,7 @@ namespace SensorTester.ViewModels
             var settings = new OpenFileDialogSettings
             {
                 Title = "Load Alignment Fixture...",
-                InitialDirectory = Assembly.GetExecutingAssembly().Location,
+                InitialDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                 Filter = "txt files (*.txt)|*.txt|All files (*.*)|*.*",
                 FilterIndex = 1,
                 CheckFileExists = false,
@@ -411,7 +412,9 @@ namespace SensorTester.ViewModels
                         profiles[tempProfile.Camera] = tempProfile;
                         if (profiles.Count == profilesPerUpdate)
                         {
-                            SetCurrentProfiles(profiles);
+                            // Set on the UI thread, where the mouse handlers, Align and the plot
+                            // read the profiles and series.
+                            Application.Current.Dispatcher.Invoke(() => SetCurrentProfiles(profiles));
                             if (!ContinualAlignmentUpdate)
                             {
                                 ScanHead.StopScanning();
@@ -425,7 +428,8 @@ namespace SensorTester.ViewModels
                             {
                                 break;
                             }
-                            profiles.Clear();
+                            // A new dictionary, so the set just stored stays whole.
+                            profiles = new Dictionary<JoeScan.Pinchot.Camera, Profile>();
                         }
                     }
                 }
@@ -511,6 +515,7 @@ namespace SensorTester.ViewModels
             catch (Exception)
             {
                 IsBusy = false;
+                eventAggregator.PublishOnBackgroundThread(this);
                 var message = $"Error saving to alignment. Please try again.";
                 dialogService.ShowMessageBox(this,
                     message,

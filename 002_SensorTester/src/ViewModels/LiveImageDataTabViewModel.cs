@@ -132,7 +132,7 @@ namespace SensorTester.ViewModels
             var settings = new MvvmDialogs.FrameworkDialogs.SaveFile.SaveFileDialogSettings
             {
                 Title = "Save Image File As...",
-                InitialDirectory = Assembly.GetExecutingAssembly().Location,
+                InitialDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                 FileName = Header ?? "",
                 Filter = "PNG File (*.png)|*.png|All Files (*.*)|*.*",
                 CheckFileExists = false

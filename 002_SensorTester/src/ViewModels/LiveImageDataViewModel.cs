@@ -119,9 +119,8 @@ namespace SensorTester.ViewModels
             }
             imageCache.SensorImage.WritePixels(new System.Windows.Int32Rect(0, 0, 1456, 1088), pngData, 1456 * 3, 0);
 
-            // Integer arithmetic: an ExposureTime of 500 gives (500 << 8) / 1000 = 128, shown as
-            // "128.000".
-            var exp = ((int)profile.ExposureTime << 8) / 1000;
+            // ExposureTime is in microseconds: 500 is shown as "0.500".
+            var exp = profile.ExposureTime / 1000;
             imageCache.ExposureTime = $"Exposure Time {exp:F3} ms";
         }
 

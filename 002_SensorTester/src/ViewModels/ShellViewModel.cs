@@ -249,7 +249,7 @@ namespace SensorTester.ViewModels
 			var settings = new SaveFileDialogSettings
 			{
 				Title = "Save Active Heads As...",
-				InitialDirectory = Assembly.GetExecutingAssembly().Location,
+				InitialDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
 				Filter = SensorTester.Properties.Resources.ShellViewModel_SaveEnvironment_JSON_files____json____json,
 				FilterIndex = 1,
 				OverwritePrompt = true,
@@ -281,7 +281,7 @@ namespace SensorTester.ViewModels
 			var settings = new OpenFileDialogSettings
 			{
 				Title = "Load Active Heads...",
-				InitialDirectory = Assembly.GetExecutingAssembly().Location,
+				InitialDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
 				Filter = SensorTester.Properties.Resources.ShellViewModel_SaveEnvironment_JSON_files____json____json,
 				FilterIndex = 1,
 				CheckFileExists = false
@@ -360,8 +360,10 @@ namespace SensorTester.ViewModels
 				cancellationTokenSource = new CancellationTokenSource();
 				token = cancellationTokenSource.Token;
 
-				// Subscribed on each connect and removed in Disconnect. Keep these paired, or
-				// Update runs more than once per stats event.
+				// Subscribed on each connect and removed in Disconnect. A failed connect leaves
+				// it subscribed, so it is removed first, or Update runs more than once per stats
+				// event.
+				ScanSystemEditor.ScanSystem.StatsEvent -= StatsViewModel.Update;
 				ScanSystemEditor.ScanSystem.StatsEvent += StatsViewModel.Update;
 
 				var startupTimeout = TimeSpan.FromSeconds(3);

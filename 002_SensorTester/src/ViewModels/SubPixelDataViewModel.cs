@@ -94,7 +94,7 @@ namespace SensorTester.ViewModels
                 var profiles = latestProfiles[id];
 
                 if (profiles.Count <= 0)
-                    return;
+                    continue;
                 foreach (var camera in profiles.Keys)
                 {
                     var profile = profiles[camera];

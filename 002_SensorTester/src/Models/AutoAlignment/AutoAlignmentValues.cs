@@ -127,7 +127,7 @@ namespace SensorTester.Models.AutoAlignment
             var orientation = Orientation == ScanHeadOrientation.Normal ? -1 : 1;
 
             var points = new List<ScatterPoint>();
-            var pts = p?.GetValidXYPoints();
+            var pts = p?.GetValidXYPoints() ?? Enumerable.Empty<Point2D>();
             foreach (var pt in pts)
             {
                 // Rotates by Roll, then shifts. With Roll 0, Normal orientation and shift (1, 2),
