@@ -10,10 +10,6 @@ namespace FirmwareUpdate
         // ReSharper disable once ClassNeverInstantiated.Global
         public class AppBootstrapper : AutofacBootstrapper
         {
-                static AppBootstrapper()
-                {
-                }
-
                 /// <summary>
                 /// Opens ShellViewModel as the main window.
                 /// </summary>

@@ -5,14 +5,14 @@ namespace DarkBlendTheme
 {
         /// <summary>
         /// Depth counts only TreeViewItem ancestors. An item directly under the TreeView is 0 and
-        /// its child is 1. The loop body always returns, so it runs at most once.
+        /// its child is 1.
         /// </summary>
         public static class TreeViewItemExtensions
         {
                 public static int GetDepth(this TreeViewItem item)
                 {
                         TreeViewItem parent;
-                        while ((parent = GetParent(item)) != null)
+                        if ((parent = GetParent(item)) != null)
                         {
                                 return GetDepth(parent) + 1;
                         }

@@ -50,11 +50,11 @@ namespace FirmwareUpdate.ViewModels
             // Otherwise it opens in the exe's folder.
             var exeRoot = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             var parent = Path.GetFullPath(exeRoot + "\\..\\..");
-            var grandParent = Path.GetFileName(parent).StartsWith("joescan-") ? parent : exeRoot;
+            var initialDirectory = Path.GetFileName(parent).StartsWith("joescan-") ? parent : exeRoot;
             var ofSettings = new MvvmDialogs.FrameworkDialogs.OpenFile.OpenFileDialogSettings()
             {
                     Title = "Pick a Firmware File",
-                    InitialDirectory = grandParent,
+                    InitialDirectory = initialDirectory,
                     Filter = "JS-50 Firmware Files (*.gz)|*.gz|All Files (*.*)|*.*"
             };
             var result = dialogService.ShowOpenFileDialog(this, ofSettings);
@@ -94,13 +94,13 @@ namespace FirmwareUpdate.ViewModels
                 {
                     SendProgressUpdate("Updating device: " + device.SerialNumber, 0, 100);
                     Thread.Sleep(TimeSpan.FromSeconds(1));
-                    var c = new RestClient("http://" + device.IpAddress);
+                    var client = new RestClient("http://" + device.IpAddress);
                     var request = new RestRequest("/upload");
                     request.RequestFormat = RestSharp.DataFormat.Json;
                     request.Method = Method.POST;
                     request.AddHeader("Content-Type", "multipart/form-data");
                     request.AddFile("datafile", UpdateFilePath);
-                    var response = c.Execute(request);
+                    var response = client.Execute(request);
                     // An unreachable unit or an HTTP error does not throw, so it is raised here to
                     // be reported as a failure below.
                     if (!response.IsSuccessful) throw new Exception(response.ErrorMessage ?? response.StatusDescription);
@@ -128,9 +128,9 @@ namespace FirmwareUpdate.ViewModels
                 /// Only the number before the first '.' counts. "11.0.0" and "12.3" pass, "10.9.1"
                 /// fails, and an unparsable major part such as "v11" counts as unsafe.
                 /// </summary>
-                private static bool CheckUpdateSafety(JSDeviceInfo hr)
+                private static bool CheckUpdateSafety(JSDeviceInfo device)
                 {
-                        if(!int.TryParse(hr.FwRevision.Split(new char[] { '.'})[0], out int majorVersion)) return false;
+                        if(!int.TryParse(device.FwRevision.Split('.')[0], out int majorVersion)) return false;
                         return majorVersion >= 11;
                 }
 
@@ -140,12 +140,9 @@ namespace FirmwareUpdate.ViewModels
 
             // OK continues with every head, old ones included. Any other answer ends the run
             // before any progress message is sent.
-            if(!scanHeads.All(hr => 
+            if(!scanHeads.All(CheckUpdateSafety))
             {
-                return CheckUpdateSafety(hr);
-            }))
-            {
-                var mbs = new MessageBoxSettings
+                var settings = new MessageBoxSettings
                 {
                     Button = MessageBoxButton.OKCancel,
                     DefaultResult = MessageBoxResult.Cancel,
@@ -157,7 +154,7 @@ namespace FirmwareUpdate.ViewModels
                 };
                 // This runs on a pool thread, so the dialog is marshalled to the UI dispatcher.
                 // Invoke blocks until the user answers.
-                var result = Application.Current.Dispatcher.Invoke(() => dialogService.ShowMessageBox(this, mbs));
+                var result = Application.Current.Dispatcher.Invoke(() => dialogService.ShowMessageBox(this, settings));
 
                 if (result != MessageBoxResult.OK) return;
             }
@@ -174,18 +171,18 @@ namespace FirmwareUpdate.ViewModels
                         client.Connect(IPAddress.Parse(device.IpAddress), device.Port);
 
                         var stream = client.GetStream();
-                        var numBytes = (new FileInfo(UpdateFilePath)).Length;
+                        var numBytes = new FileInfo(UpdateFilePath).Length;
                         // The start command is 16 bytes: a big-endian 32-bit header at bytes 0-3,
                         // zeros at 4-7, and a big-endian 64-bit file length at 8-15. numBytes is
                         // long, so the 64-bit overload is used. A 1,048,576-byte file gives 00 00
                         // 00 00 00 10 00 00 at bytes 8-15.
-                        var magicHeader = 195936478;
+                        var magicHeader = 0x0BADC0DE;
 
                         //Update start command
-                        var ret = new byte[16];
-                        Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(magicHeader)), ret, 4);
-                        Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(numBytes)), 0, ret, 8, 8);
-                        stream.Write(ret, 0, ret.Length);
+                        var startCommand = new byte[16];
+                        Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(magicHeader)), startCommand, 4);
+                        Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(numBytes)), 0, startCommand, 8, 8);
+                        stream.Write(startCommand, 0, startCommand.Length);
 
                         //Update data
                         using (var file = File.OpenRead(UpdateFilePath))
@@ -200,7 +197,7 @@ namespace FirmwareUpdate.ViewModels
                             {
                                 stream.Write(buffer, 0, numRead);
                                 total += numRead;
-                                SendProgressUpdate(String.Format("Sending update: {0:P1}", ((double)total / numBytes)), total, numBytes);
+                                SendProgressUpdate(String.Format("Sending update: {0:P1}", (double)total / numBytes), total, numBytes);
                             }
                         }
                         // Disposing the client closes the connection; no reply is read from the
