@@ -8,7 +8,7 @@ namespace SensorTester.Models
     public class LirHistogram : FrameworkElement
     {
         public static readonly DependencyProperty CurrentHistogramProperty = DependencyProperty.Register(
-            "CurrentPlcData", typeof(double[]), typeof(LirHistogram), new FrameworkPropertyMetadata(null,
+            "CurrentHistogram", typeof(double[]), typeof(LirHistogram), new FrameworkPropertyMetadata(null,
                 FrameworkPropertyMetadataOptions.AffectsRender));
 
         public double[] GetCurrentHistogram()
@@ -40,7 +40,7 @@ namespace SensorTester.Models
             var x = pen.Thickness / 2;
             // Bin 0 is left out of both the scaling and the drawing. The tallest remaining bin
             // fills the full height.
-            var rangeScalar = RenderSize.Height / GetCurrentHistogram().Skip(1).Max(q => q);
+            var rangeScalar = RenderSize.Height / GetCurrentHistogram().Skip(1).Max();
             foreach (var sample in GetCurrentHistogram().Skip(1))
             {
                 drawingContext.DrawLine(pen, new Point(x, RenderSize.Height),

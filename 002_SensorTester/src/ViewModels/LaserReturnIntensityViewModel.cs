@@ -38,8 +38,8 @@ namespace SensorTester.ViewModels
             Sensor1Image = new WriteableBitmap(1456, 600, 90, 90, System.Windows.Media.PixelFormats.Gray8, null);
             // Start values run from 0 to 255/256. The first batch of counts is added on top of
             // them.
-            Histogram0 = Enumerable.Range(0, 256).Select(q => q / (double)256).ToArray();
-            Histogram1 = Enumerable.Range(0, 256).Select(q => q / (double)256).ToArray();
+            Histogram0 = Enumerable.Range(0, 256).Select(q => q / 256.0).ToArray();
+            Histogram1 = Enumerable.Range(0, 256).Select(q => q / 256.0).ToArray();
         }
 
         public void Handle(ScanMode mode)
@@ -58,9 +58,9 @@ namespace SensorTester.ViewModels
 
             // Throws InvalidCastException for any other view type. The histogram controls are set
             // only here, so the view must load before a batch completes.
-            var liveImageDataView = (LaserReturnIntensityView)view;
-            lirHistogram0 = liveImageDataView.LirHistogram0;
-            lirHistogram1 = liveImageDataView.LirHistogram1;
+            var laserReturnIntensityView = (LaserReturnIntensityView)view;
+            lirHistogram0 = laserReturnIntensityView.LirHistogram0;
+            lirHistogram1 = laserReturnIntensityView.LirHistogram1;
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace SensorTester.ViewModels
             // ActiveScanHead must be set before profiles arrive in this mode.
             if (profile.ScanHeadID != ActiveScanHead.ID) return;
             // One pixel per point. WritePixels needs at least 1456 bytes for the row.
-            byte[] pix = profile.RawPoints.ToArray().Select(p => (byte)p.Brightness).ToArray();
+            byte[] pix = profile.RawPoints.Select(p => (byte)p.Brightness).ToArray();
             // Every camera other than CameraA is drawn in the second image.
             if(profile.Camera == Camera.CameraA)
             {

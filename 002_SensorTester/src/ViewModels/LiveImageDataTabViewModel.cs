@@ -142,18 +142,16 @@ namespace SensorTester.ViewModels
 
             // The dialog result is a nullable bool, so both a cancelled (false) and a null result
             // skip saving.
-            const bool OK = true;
-
-            if (result == OK)
+            if (result == true)
             {
-                var fileSettings = settings.FileName;
-                if (!String.IsNullOrEmpty(fileSettings))
+                var fileName = settings.FileName;
+                if (!String.IsNullOrEmpty(fileName))
                 {
                     // FileMode.Create overwrites a file that already exists.
-                    using (var stream = new FileStream(fileSettings, FileMode.Create))
+                    using (var stream = new FileStream(fileName, FileMode.Create))
                     {
                         var encoder = new PngBitmapEncoder();
-                        encoder.Frames.Add(BitmapFrame.Create((BitmapSource) SensorImage.Clone()));
+                        encoder.Frames.Add(BitmapFrame.Create(SensorImage.Clone()));
                         encoder.Save(stream);
                     }
                 }

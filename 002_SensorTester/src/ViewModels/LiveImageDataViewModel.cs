@@ -74,36 +74,36 @@ namespace SensorTester.ViewModels
             // This relies on the integer value of profile.Camera matching that camera's tab
             // position. Profiles for other tabs are dropped, and an unknown head ID throws
             // KeyNotFoundException.
-            int imageCacheIndex = ScanHeadIdToImageTabDataOffset[profile.ScanHeadID] + (int)profile.Camera;
-            if (imageCacheIndex != SelectedTab)
+            int tabIndex = ScanHeadIdToImageTabDataOffset[profile.ScanHeadID] + (int)profile.Camera;
+            if (tabIndex != SelectedTab)
             {
                 return;
             }
 
-            LiveImageDataTabViewModel imageCache = ImageTabData[imageCacheIndex];
+            LiveImageDataTabViewModel tab = ImageTabData[tabIndex];
 
 
             // Expand the grayscale image to three bytes per pixel
-            byte[] pngData = new byte[4752384];
+            byte[] pixels = new byte[4752384];
             byte[] profileImage = profile.Image.ToArray();
             int iOut = 0;
-            // 1456 × 1088 pixels × 3 bytes = 4,752,384, the size of pngData. profileImage must
+            // 1456 × 1088 pixels × 3 bytes = 4,752,384, the size of pixels. profileImage must
             // hold at least 1456 × 1088 bytes.
-            for (int i = 0; 1456 * 1088 > i; i++)
+            for (int i = 0; i < 1456 * 1088; i++)
             {
-                pngData[iOut] = profileImage[i];
-                pngData[iOut + 1] = profileImage[i];
-                pngData[iOut + 2] = profileImage[i];
+                pixels[iOut] = profileImage[i];
+                pixels[iOut + 1] = profileImage[i];
+                pixels[iOut + 2] = profileImage[i];
                 iOut += 3;
             }
 
-            if (imageCache.ShowLaserLine && (profile.CameraCoordinates != null))
+            if (tab.ShowLaserLine && profile.CameraCoordinates != null)
             {
                 foreach (var coord in profile.CameraCoordinates)
                 {
                     // X is scaled down by 32 and rounded. Points with scaled X ≤ 0 or no
                     // brightness are skipped.
-                    var x = (int)Math.Round(coord.X / (double)32);
+                    var x = (int)Math.Round(coord.X / 32.0);
                     var y = (int)Math.Round(coord.Y);
                     if ((x <= 0) || (coord.Brightness <= 0))
                     {
@@ -112,16 +112,16 @@ namespace SensorTester.ViewModels
                     // 4368 is 1456 × 3, one output row, so the scaled X picks the row and Y the
                     // pixel within it.
                     var offset = (x * 4368) + (y * 3);
-                    pngData[offset + 0] = 0x00;
-                    pngData[offset + 1] = 0x00;
-                    pngData[offset + 2] = 0xff;
+                    pixels[offset + 0] = 0x00;
+                    pixels[offset + 1] = 0x00;
+                    pixels[offset + 2] = 0xff;
                 }
             }
-            imageCache.SensorImage.WritePixels(new System.Windows.Int32Rect(0, 0, 1456, 1088), pngData, 1456 * 3, 0);
+            tab.SensorImage.WritePixels(new System.Windows.Int32Rect(0, 0, 1456, 1088), pixels, 1456 * 3, 0);
 
             // ExposureTime is in microseconds: 500 is shown as "0.500".
             var exp = profile.ExposureTime / 1000;
-            imageCache.ExposureTime = $"Exposure Time {exp:F3} ms";
+            tab.ExposureTime = $"Exposure Time {exp:F3} ms";
         }
 
         public void Handle(ScanMode mode)

@@ -77,8 +77,8 @@ namespace SensorTester.ViewModels
             double error = 0;
             foreach (Point2D p in points)
             {
-                double foo = p.Y - (m * p.X + b);
-                error += foo * foo;
+                double residual = p.Y - (m * p.X + b);
+                error += residual * residual;
             }
 
             return Math.Sqrt(error);

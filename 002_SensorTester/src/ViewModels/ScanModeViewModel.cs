@@ -17,16 +17,16 @@ namespace SensorTester.ViewModels
         /// Data mode is shown as "Point / Brightness", and LivePointDataViewModel draws profiles
         /// only in this mode.
         /// </summary>
-        public static ObservableCollection<KeyValuePair<SensorTester.Models.ScanMode, string>> ModeList { get; } = new ObservableCollection<KeyValuePair<SensorTester.Models.ScanMode, string>>
+        public static ObservableCollection<KeyValuePair<ScanMode, string>> ModeList { get; } = new ObservableCollection<KeyValuePair<ScanMode, string>>
         {
-            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.Image, "Image"),
-            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.Data, "Point / Brightness"), 
-            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.SubPixel, "Subpixel Locations"),
-            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.LaserReturnIntensity, "Laser Return Intensity"),
-            new KeyValuePair<SensorTester.Models.ScanMode, string>(SensorTester.Models.ScanMode.AutoAlignment, "Alignment")
+            new KeyValuePair<ScanMode, string>(ScanMode.Image, "Image"),
+            new KeyValuePair<ScanMode, string>(ScanMode.Data, "Point / Brightness"), 
+            new KeyValuePair<ScanMode, string>(ScanMode.SubPixel, "Subpixel Locations"),
+            new KeyValuePair<ScanMode, string>(ScanMode.LaserReturnIntensity, "Laser Return Intensity"),
+            new KeyValuePair<ScanMode, string>(ScanMode.AutoAlignment, "Alignment")
         };
 
-        public SensorTester.Models.ScanMode CurrentMode
+        public ScanMode CurrentMode
         {
             get => currentMode;
             set
@@ -38,7 +38,7 @@ namespace SensorTester.ViewModels
                 EventAggregator.PublishOnUIThread(currentMode);
             }
         }
-        private SensorTester.Models.ScanMode currentMode;
+        private ScanMode currentMode;
 
 
         public ScanModeViewModel(IEventAggregator eventAggregator, ScanDataSettingsViewModel scanDataSettingsViewModel)

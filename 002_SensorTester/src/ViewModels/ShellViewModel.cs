@@ -494,13 +494,13 @@ namespace SensorTester.ViewModels
 			}
 		}
 
-		private static void SetLevelForAllRules(LogLevel l)
+		private static void SetLevelForAllRules(LogLevel level)
 		{
 			foreach (var rule in LogManager.Configuration.LoggingRules)
 			{
-				// Enables level l and every more severe level up to Off, e.g. Warn turns on Warn,
+				// Enables the level and every more severe level up to Off, e.g. Warn turns on Warn,
 				// Error and Fatal.
-				rule.SetLoggingLevels(l, LogLevel.Off);
+				rule.SetLoggingLevels(level, LogLevel.Off);
 			}
 
 			// Without this, loggers already created, such as the static one above, keep their old

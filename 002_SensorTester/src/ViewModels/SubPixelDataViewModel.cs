@@ -101,7 +101,7 @@ namespace SensorTester.ViewModels
                     // Points whose X equals short.MaxValue are left out. Camera Y goes on the
                     // horizontal axis and X / 32 on the vertical, so X = 3200 plots at 100.
                     // Brightness becomes the point value.
-                    var data = profile.CameraCoordinates.Where(cc => !(cc.X == short.MaxValue)).Select(q => 
+                    var data = profile.CameraCoordinates.Where(cc => cc.X != short.MaxValue).Select(q => 
                         new ScatterPoint(q.Y, q.X / 32f, double.NaN, q.Brightness));
                     // activeSeries must hold a series for every camera present in latestProfiles,
                     // so Configure has to run before profiles are stored.
@@ -144,7 +144,7 @@ namespace SensorTester.ViewModels
                             MarkerSize = 1,
                             MarkerFill = color,
                             MarkerStroke = color,
-                            Title = $@"Head {head.ID} - Camera {(char) (65 + camera)}"
+                            Title = $"Head {head.ID} - Camera {(char)('A' + camera)}"
                         });
                 }
             }

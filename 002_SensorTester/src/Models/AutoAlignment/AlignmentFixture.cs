@@ -64,7 +64,7 @@ namespace SensorTester.Models.AutoAlignment
         private double GetLineError(Point2D[] pts)
         {
             double square = 0;
-            var N = 0;
+            var count = 0;
             var lineFeatures = Features.Where(q => q is LineFeature).ToArray();
             if (lineFeatures.Length == 0)
                 return 0;
@@ -81,26 +81,24 @@ namespace SensorTester.Models.AutoAlignment
                     if (res < 0.5)
                     {
                         square += res * res;
-                        N++;
+                        count++;
                         break;
                     }
                 }
             }
 
-            return N == 0 ? double.NaN : Math.Sqrt(square / N);
+            return count == 0 ? double.NaN : Math.Sqrt(square / count);
         }
 
         private double GetCircleError(Point2D[] pts)
         {
             double square = 0;
-            var N = 0;
-            var c = 0;
+            var count = 0;
+            var featureIndex = 0;
             if (pts == null)
                 throw new ArgumentNullException(nameof(pts));
             if (pts.Length < 6)
                 return double.NaN;
-            var pt2 = new Point2D(pts[2].X, pts[2].Y, 0);
-            var pt3 = new Point2D(pts[3].X, pts[3].Y, 0);
             var circleFeatures = Features.Where(q => q is CircleFeature).ToArray();
             if (circleFeatures.Length == 0)
                 return 0;
@@ -108,28 +106,26 @@ namespace SensorTester.Models.AutoAlignment
             // yields NaN.
             for (var i = Begin; i < pts.Length - End; i++)
             {
-                pt2 = pt3;
-                pt3 = new Point2D(pts[i + 1].X, pts[i + 1].Y, 0);
                 if (!IsWithinRange(pts[i].X, pts[i].Y))
                     continue;
 
                 for (var j = 0; j < circleFeatures.Length; j++)
                 {
-                    // c carries over between points, so each point starts at the circle feature
-                    // that last matched and tries every feature once, round-robin.
-                    var res = circleFeatures[c].AlignmentError(pts[i]);
+                    // featureIndex carries over between points, so each point starts at the
+                    // circle feature that last matched and tries every feature once, round-robin.
+                    var res = circleFeatures[featureIndex].AlignmentError(pts[i]);
                     if (res < 0.5)
                     {
                         square += res * res;
-                        N++;
+                        count++;
                         break;
                     }
 
-                    c = (c + 1) % circleFeatures.Length;
+                    featureIndex = (featureIndex + 1) % circleFeatures.Length;
                 }
             }
 
-            return N == 0 ? double.NaN : Math.Sqrt(square / N);
+            return count == 0 ? double.NaN : Math.Sqrt(square / count);
         }
 
         private bool IsWithinRange(double x, double y)

@@ -11,7 +11,7 @@ namespace SensorTester.Models.AutoAlignment
         /// </summary>
         public static AlignmentFixture ReadFromFile(string fileName)
         {
-            var cf = new AlignmentFixture();
+            var fixture = new AlignmentFixture();
             try
             {
                 var lines = File.ReadAllLines(fileName);
@@ -26,12 +26,10 @@ namespace SensorTester.Models.AutoAlignment
                     {
                         case "LineFeature":
                             // Each feature parses the whole line, including its leading type word.
-                            var l = new LineFeature(line);
-                            cf.Add(l);
+                            fixture.Add(new LineFeature(line));
                             break;
                         case "CircleFeature":
-                            var c = new CircleFeature(line);
-                            cf.Add(c);
+                            fixture.Add(new CircleFeature(line));
                             break;
                     }
                 }
@@ -41,7 +39,7 @@ namespace SensorTester.Models.AutoAlignment
                 return null;
             }
 
-            return cf;
+            return fixture;
         }
     }
 }

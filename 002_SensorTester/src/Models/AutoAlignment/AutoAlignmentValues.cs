@@ -10,28 +10,28 @@ namespace SensorTester.Models.AutoAlignment
 {
     public class AutoAlignmentValues : PropertyChangedBase
     {
-        private double x1;
+        private double x;
 
         [JsonProperty("ShiftX")]
         public double X
         {
-            get => x1;
+            get => x;
             set
             {
-                x1 = value;
+                x = value;
                 NotifyOfPropertyChange(() => X);
             }
         }
 
-        private double y1;
+        private double y;
 
         [JsonProperty("ShiftY")]
         public double Y
         {
-            get => y1;
+            get => y;
             set
             {
-                y1 = value;
+                y = value;
                 NotifyOfPropertyChange(() => Y);
             }
         }
@@ -102,29 +102,29 @@ namespace SensorTester.Models.AutoAlignment
         /// </summary>
         public void ChangeRollAboutPoint(double thetaDelta, double centerX, double centerY)
         {
-            Roll += (thetaDelta * RHO);
+            Roll += thetaDelta * RHO;
             double localX = X;
             double localY = Y;
-            double sint = Math.Sin(thetaDelta);
-            double cost = Math.Cos(thetaDelta);
-            X = localX * cost
-                - localY * sint
-                + centerX * (1 - cost)
-                + centerY * sint;
+            double sin = Math.Sin(thetaDelta);
+            double cos = Math.Cos(thetaDelta);
+            X = localX * cos
+                - localY * sin
+                + centerX * (1 - cos)
+                + centerY * sin;
 
-            Y = localX * sint
-                + localY * cost
-                + centerY * (1 - cost)
-                - centerX * sint;
+            Y = localX * sin
+                + localY * cos
+                + centerY * (1 - cos)
+                - centerX * sin;
         }
 
 
         public IEnumerable<ScatterPoint> ApplyAlignment(Profile p)
         {
-            double deltaX = Math.Cos(Roll / RHO);
-            double deltaY = Math.Sin(Roll / RHO);
+            double cos = Math.Cos(Roll / RHO);
+            double sin = Math.Sin(Roll / RHO);
             // Normal orientation mirrors profile X before the rotation.
-            var orientation = Orientation == ScanHeadOrientation.Normal ? -1 : 1;
+            var mirror = Orientation == ScanHeadOrientation.Normal ? -1 : 1;
 
             var points = new List<ScatterPoint>();
             var pts = p?.GetValidXYPoints() ?? Enumerable.Empty<Point2D>();
@@ -132,10 +132,10 @@ namespace SensorTester.Models.AutoAlignment
             {
                 // Rotates by Roll, then shifts. With Roll 0, Normal orientation and shift (1, 2),
                 // the point (10, 5) maps to (-9, 7).
-                var t1 = (pt.X * deltaX * orientation) - (pt.Y * deltaY) + X;
-                var t2 = (pt.X * deltaY * orientation) + (pt.Y * deltaX) + Y;
+                var millX = (pt.X * cos * mirror) - (pt.Y * sin) + X;
+                var millY = (pt.X * sin * mirror) + (pt.Y * cos) + Y;
 
-                points.Add(new ScatterPoint(t1, t2, 3, pt.Brightness));
+                points.Add(new ScatterPoint(millX, millY, 3, pt.Brightness));
             }
 
 
@@ -151,19 +151,19 @@ namespace SensorTester.Models.AutoAlignment
             foreach (var pair in profiles)
             {
 
-                double deltaX = Math.Cos(Roll / RHO);
-                double deltaY = Math.Sin(Roll / RHO);
-                var orientation = Orientation == ScanHeadOrientation.Normal ? -1 : 1;
+                double cos = Math.Cos(Roll / RHO);
+                double sin = Math.Sin(Roll / RHO);
+                var mirror = Orientation == ScanHeadOrientation.Normal ? -1 : 1;
 
                 var points = new List<Point2D>();
                 var pts = pair.Value.GetValidXYPoints();
                 foreach (var pt in pts)
                 {
-                    var t1 = (pt.X * deltaX * orientation) - (pt.Y * deltaY) + X;
-                    var t2 = (pt.X * deltaY * orientation) + (pt.Y * deltaX) + Y;
+                    var millX = (pt.X * cos * mirror) - (pt.Y * sin) + X;
+                    var millY = (pt.X * sin * mirror) + (pt.Y * cos) + Y;
 
                     // Brightness travels in the Z slot of Point2D.
-                    points.Add(new Point2D(t1, t2, pt.Brightness));
+                    points.Add(new Point2D(millX, millY, pt.Brightness));
                 }
 
                 res.Add(pair.Key, points);
@@ -173,17 +173,17 @@ namespace SensorTester.Models.AutoAlignment
         }
 
 
-        private const int V = 100;
+        private const int PassCount = 100;
 
         /// <summary>
         /// A coordinate search over Y, X and roll (indexes 0, 1, 2). Each pass probes both
         /// directions per variable. The step grows ×1.5 after every improvement and halves after
         /// every worsening.
         /// </summary>
-        public double AlignPosition(Dictionary<Camera, Profile> profiles, AlignmentFixture cf)
+        public double AlignPosition(Dictionary<Camera, Profile> profiles, AlignmentFixture fixture)
         {
-            if (cf == null)
-                throw new ArgumentNullException(nameof(cf));
+            if (fixture == null)
+                throw new ArgumentNullException(nameof(fixture));
             double[] step = new double[3];
             step[0] = 0.2;
             step[1] = 0.2;
@@ -191,13 +191,13 @@ namespace SensorTester.Models.AutoAlignment
             step[2] = 0.1;
             // Roll is taken about the fixture centre, which keeps the rotation from also dragging
             // the profile sideways.
-            RotationCenter = cf.Center();
-            double min = cf.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
+            RotationCenter = fixture.Center();
+            double min = fixture.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
             if (min == double.MaxValue)
                 return 0;
 
-            // Runs a fixed V = 100 passes, with no early stop on convergence.
-            for (var i = 0; i < V; i++)
+            // Runs a fixed PassCount of passes, with no early stop on convergence.
+            for (var i = 0; i < PassCount; i++)
             {
                 for (var j = 0; j < step.Length; j++)
                 {
@@ -210,7 +210,7 @@ namespace SensorTester.Models.AutoAlignment
                     while (!up)
                     {
                         AdjustVariable(j, step[j]);
-                        r1 = cf.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
+                        r1 = fixture.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
                         // NaN means no point fell near a feature. The search stops there, leaving
                         // the values where this probe put them.
                         if (double.IsNaN(r1) || double.IsInfinity(r1))
@@ -235,7 +235,7 @@ namespace SensorTester.Models.AutoAlignment
                     while (!down)
                     {
                         AdjustVariable(j, -step[j]);
-                        r2 = cf.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
+                        r2 = fixture.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
                         if (double.IsNaN(r2) || double.IsInfinity(r2))
                             return double.NaN;
                         if (r2 <= min)
@@ -276,7 +276,7 @@ namespace SensorTester.Models.AutoAlignment
 
                             // The new position was not compared with the old minimum, so min is
                             // recomputed and may rise.
-                            min = cf.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
+                            min = fixture.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
                             if (double.IsNaN(min) || double.IsInfinity(min))
                                 return double.NaN;
                         }
@@ -288,7 +288,7 @@ namespace SensorTester.Models.AutoAlignment
                 }
             }
 
-            return cf.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
+            return fixture.GetError(ApplyAlignmentP(profiles).SelectMany(q => q.Value).ToArray());
         }
 
 
