@@ -28,17 +28,17 @@ namespace SensorTester.ViewModels
     {
         private readonly IDialogService dialogService;
         private readonly IEventAggregator eventAggregator;
-        public AutoAlignmentValuesViewModel Cvm { get; private set; }
+        public AutoAlignmentValuesViewModel ValuesViewModel { get; private set; }
         private readonly AutoAlignmentValues alignmentValues = new AutoAlignmentValues();
-        public JoeScan.Pinchot.ScanSystem ScanSystem { get; set; }
+        public ScanSystem ScanSystem { get; set; }
         private ConnectionState connectionState;
         private bool disposed;
         public PlotModel LiveDataPlotModel { get; private set; } = new PlotModel
         {
             PlotType = PlotType.Cartesian,
         };
-        private JoeScan.Pinchot.ScanHead scanHead;
-        public JoeScan.Pinchot.ScanHead ScanHead
+        private ScanHead scanHead;
+        public ScanHead ScanHead
         {
             get => scanHead;
             set
@@ -69,10 +69,10 @@ namespace SensorTester.ViewModels
             this.eventAggregator = eventAggregator ?? throw new ArgumentNullException(nameof(eventAggregator));
             eventAggregator.Subscribe(this);
             SetupPlot();
-            Cvm = new AutoAlignmentValuesViewModel(alignmentValues);
+            ValuesViewModel = new AutoAlignmentValuesViewModel(alignmentValues);
             // An empty dictionary keeps GetCurrentProfiles non-null. ConvertProfile then returns
             // on the zero count before activeSeries exists, since Configure has not run yet.
-            SetCurrentProfiles(new Dictionary<JoeScan.Pinchot.Camera, JoeScan.Pinchot.Profile>());
+            SetCurrentProfiles(new Dictionary<Camera, Profile>());
             // Runs after the empty profiles are set, so the ConvertProfile call inside returns at
             // once.
             CableIsUpstream = true;
@@ -96,9 +96,9 @@ namespace SensorTester.ViewModels
         /// Orientation is kept only in alignmentValues; true maps to CableIsUpstream, false to
         /// CableIsDownstream. Setting it redraws the profile.
         /// </summary>
-        public bool CableIsUpstream { get => alignmentValues.Orientation == JoeScan.Pinchot.ScanHeadOrientation.CableIsUpstream; 
+        public bool CableIsUpstream { get => alignmentValues.Orientation == ScanHeadOrientation.CableIsUpstream; 
             set {
-                alignmentValues.Orientation = value ? JoeScan.Pinchot.ScanHeadOrientation.CableIsUpstream : JoeScan.Pinchot.ScanHeadOrientation.CableIsDownstream; 
+                alignmentValues.Orientation = value ? ScanHeadOrientation.CableIsUpstream : ScanHeadOrientation.CableIsDownstream; 
                 ConvertProfile();
                 NotifyOfPropertyChange(() => CableIsUpstream);
             } 
@@ -114,15 +114,15 @@ namespace SensorTester.ViewModels
             }
         }
 
-        private Dictionary<JoeScan.Pinchot.Camera, ScatterSeries> activeSeries;
-        private Dictionary<JoeScan.Pinchot.Camera, Profile> currentProfiles;
+        private Dictionary<Camera, ScatterSeries> activeSeries;
+        private Dictionary<Camera, Profile> currentProfiles;
 
-        public Dictionary<JoeScan.Pinchot.Camera, Profile> GetCurrentProfiles()
+        public Dictionary<Camera, Profile> GetCurrentProfiles()
         {
             return currentProfiles;
         }
 
-        public void SetCurrentProfiles(Dictionary<JoeScan.Pinchot.Camera, Profile> value)
+        public void SetCurrentProfiles(Dictionary<Camera, Profile> value)
         {
             currentProfiles = value;
             // Order matters. Points are first taken out of mill coordinates with the head's stored
@@ -241,14 +241,14 @@ namespace SensorTester.ViewModels
                 args.Handled = true;
                 return;
             }
-            var profile = activeSeries[JoeScan.Pinchot.Camera.CameraA];
-            if (profile.XAxis is null || profile.YAxis is null)
+            var series = activeSeries[Camera.CameraA];
+            if (series.XAxis is null || series.YAxis is null)
             {
                 args.Handled = true;
                 return;
             }
             // Converts screen pixels to plot inches through the CameraA series axes.
-            currentMousePosition = profile.InverseTransform(args.Position);
+            currentMousePosition = series.InverseTransform(args.Position);
             if (mouseIsDown == OxyMouseButton.Left)
             {
                 // Left drag is incremental: each move adds the distance since the previous move.
@@ -287,14 +287,14 @@ namespace SensorTester.ViewModels
                     args.Handled = true;
                     return;
                 }
-                var profile = activeSeries[JoeScan.Pinchot.Camera.CameraA];
-                if (profile.XAxis is null || profile.YAxis is null)
+                var series = activeSeries[Camera.CameraA];
+                if (series.XAxis is null || series.YAxis is null)
                 {
                     args.Handled = true;
                     return;
                 }
                 // Setting last equal to first makes the first move measure from the press point.
-                firstMousePosition = profile.InverseTransform(args.Position);
+                firstMousePosition = series.InverseTransform(args.Position);
                 lastMousePosition = firstMousePosition;
                 mouseIsDown = args.ChangedButton;
                 args.Handled = true;
@@ -307,13 +307,13 @@ namespace SensorTester.ViewModels
             activeSeries?.Apply(a => LiveDataPlotModel.Series.Remove(a.Value));
 
             //Add Profile
-            activeSeries = new Dictionary<JoeScan.Pinchot.Camera, ScatterSeries>();
+            activeSeries = new Dictionary<Camera, ScatterSeries>();
             // One series per valid camera. The index is cast straight to Camera, so cameras are
             // assumed to be numbered from 0.
             foreach (var index in Enumerable.Range(0, ScanHead.Status.NumValidCameras))
             {
                 var color = OxyColorGenerator.GetColor(index);
-                activeSeries.Add((JoeScan.Pinchot.Camera)index, new ScatterSeries
+                activeSeries.Add((Camera)index, new ScatterSeries
                 {
                     MarkerType = MarkerType.Cross,
                     MarkerSize = 0.01,
@@ -353,21 +353,21 @@ namespace SensorTester.ViewModels
             }
         }
 
-        private bool IsScanning;
+        private bool isScanning;
 
-        private CancellationTokenSource TokenSource;
+        private CancellationTokenSource tokenSource;
 
         public void UpdateProfile()
         {
             // A second call while scanning acts as a stop toggle. The loop notices the cancel only
             // after its next complete set of profiles.
-            if (IsScanning)
+            if (isScanning)
             {
-                TokenSource?.Cancel();
+                tokenSource?.Cancel();
                 return;
             }
 
-            TokenSource = new CancellationTokenSource();
+            tokenSource = new CancellationTokenSource();
 
             Configure();
             //Get new profiles
@@ -387,7 +387,7 @@ namespace SensorTester.ViewModels
             }
             
 
-            IsScanning = true;
+            isScanning = true;
             
             // The first 20 profiles after starting are taken and discarded, so the plot uses later
             // ones.
@@ -395,13 +395,13 @@ namespace SensorTester.ViewModels
             {
                 ScanHead.TakeNextProfile();
             }
-            Dictionary<JoeScan.Pinchot.Camera, JoeScan.Pinchot.Profile> profiles = new Dictionary<JoeScan.Pinchot.Camera, Profile>();
+            Dictionary<Camera, Profile> profiles = new Dictionary<Camera, Profile>();
             // One update needs a profile from every valid camera. Profiles are keyed by camera, so
             // a second profile from the same camera replaces the first.
             int profilesPerUpdate = ScanHead.Status.NumValidCameras;
             Task.Run(() =>
             {
-                CancellationToken token = TokenSource.Token;
+                CancellationToken token = tokenSource.Token;
 
                 // Polls without waiting. It leaves after one full set in single mode, or after a
                 // full set once cancellation is requested in continual mode.
@@ -429,13 +429,13 @@ namespace SensorTester.ViewModels
                                 break;
                             }
                             // A new dictionary, so the set just stored stays whole.
-                            profiles = new Dictionary<JoeScan.Pinchot.Camera, Profile>();
+                            profiles = new Dictionary<Camera, Profile>();
                         }
                     }
                 }
                 // Cleared only after the loop ends, so the next call starts a new scan rather than
                 // cancelling.
-                IsScanning = false;
+                isScanning = false;
             });
         }
 
@@ -516,10 +516,10 @@ namespace SensorTester.ViewModels
             {
                 IsBusy = false;
                 eventAggregator.PublishOnBackgroundThread(this);
-                var message = $"Error saving to alignment. Please try again.";
+                var message = "Error saving to alignment. Please try again.";
                 dialogService.ShowMessageBox(this,
                     message,
-                    $"Error saving to alignment.",
+                    "Error saving to alignment.",
                     MessageBoxButton.OK,
                     MessageBoxImage.Asterisk);
             }
@@ -533,8 +533,7 @@ namespace SensorTester.ViewModels
             {
                 for (int i = 0; i < kvp.Value.RawPoints.Length; i++)
                 {
-                    var millPoint = ScanHead.Alignment[kvp.Key].MillToCamera(kvp.Value.RawPoints[i]);
-                    kvp.Value.RawPoints[i] = millPoint;
+                    kvp.Value.RawPoints[i] = ScanHead.Alignment[kvp.Key].MillToCamera(kvp.Value.RawPoints[i]);
                 }
             }
         }
@@ -596,10 +595,9 @@ namespace SensorTester.ViewModels
             {
                 throw new ArgumentNullException(nameof(autoAlignmentValues));
             }
-            var Orientation = autoAlignmentValues.Orientation;
             // Goes through the CableIsUpstream setter so the plot redraws with the new
             // orientation.
-            CableIsUpstream = Orientation == JoeScan.Pinchot.ScanHeadOrientation.CableIsUpstream;
+            CableIsUpstream = autoAlignmentValues.Orientation == ScanHeadOrientation.CableIsUpstream;
         }
 
         public void Handle(ScanMode mode)
@@ -646,10 +644,10 @@ namespace SensorTester.ViewModels
         /// </param>
         protected virtual void Dispose(bool disposing)
         {
-            // TokenSource is the only resource released here.
+            // tokenSource is the only resource released here.
             if (!this.disposed && disposing)
             {
-                TokenSource?.Dispose();
+                tokenSource?.Dispose();
             }
 
             this.disposed = true;
