@@ -167,7 +167,7 @@ namespace SensorTester.ViewModels
             {
                 // The file must hold at least one element. An empty list makes the [0] index below
                 // throw.
-                List<AutoAlignmentValues> autoAlignmentValues = Newtonsoft.Json.JsonConvert.DeserializeObject<List<AutoAlignmentValues>>(File.ReadAllText(filePath));
+                List<AutoAlignmentValues> autoAlignmentValues = JsonConvert.DeserializeObject<List<AutoAlignmentValues>>(File.ReadAllText(filePath));
                 AutoAlignmentValues.X = autoAlignmentValues[0].X;
                 AutoAlignmentValues.Y = autoAlignmentValues[0].Y;
                 AutoAlignmentValues.Roll = autoAlignmentValues[0].Roll;

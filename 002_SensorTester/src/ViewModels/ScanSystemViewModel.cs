@@ -66,7 +66,7 @@ namespace SensorTester.ViewModels
         /// <summary>
         /// Heads can only be added or removed while the system is disconnected.
         /// </summary>
-        public bool CanAdd => uint.TryParse(AddableScanner, out var result) && !ScanSystem.IsConnected;
+        public bool CanAdd => uint.TryParse(AddableScanner, out _) && !ScanSystem.IsConnected;
 
         public bool CanRemove => SelectedActiveHead != null && !ScanSystem.IsConnected;
 
@@ -164,7 +164,7 @@ namespace SensorTester.ViewModels
 
             // This polls every 100 ms and blocks the calling thread until IsConnected is false.
             while (ScanSystem.IsConnected)
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
 
             //The Disconnect has completed, we can now update the
             //ActiveHeads binding.
