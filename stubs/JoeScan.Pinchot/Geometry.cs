@@ -32,17 +32,17 @@ namespace JoeScan.Pinchot
 
         public Point2D CameraToMill(Point2D point)
         {
-            double cos = Math.Cos(Radians), sin = Math.Sin(Radians), o = Mirror;
-            double x = point.X * cos * o - point.Y * sin + ShiftX;
-            double y = point.X * sin * o + point.Y * cos + ShiftY;
+            double cos = Math.Cos(Radians), sin = Math.Sin(Radians);
+            double x = point.X * cos * Mirror - point.Y * sin + ShiftX;
+            double y = point.X * sin * Mirror + point.Y * cos + ShiftY;
             return new Point2D(x, y, point.Brightness);
         }
 
         public Point2D MillToCamera(Point2D point)
         {
-            double cos = Math.Cos(Radians), sin = Math.Sin(Radians), o = Mirror;
+            double cos = Math.Cos(Radians), sin = Math.Sin(Radians);
             double dx = point.X - ShiftX, dy = point.Y - ShiftY;
-            double x = (dx * cos + dy * sin) * o;
+            double x = (dx * cos + dy * sin) * Mirror;
             double y = -dx * sin + dy * cos;
             return new Point2D(x, y, point.Brightness);
         }
